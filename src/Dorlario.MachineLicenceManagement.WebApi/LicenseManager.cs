@@ -30,14 +30,15 @@ public class LicenseManager : ILicenseManager
     public LicenseSaveResult SaveLicense(string fileContent)
     {
         var licence = Read(fileContent);
-        if (licence.ErrorCode == LicenseSaveErrorCode.LicenseOk && IsTestLicence(licence) && repository.RemainingTestLicences() == 0)
+        var isTestLicence = IsTestLicence(licence);
+        if (licence.ErrorCode == LicenseSaveErrorCode.LicenseOk && isTestLicence && repository.RemainingTestLicences() == 0)
         {
             licence.ErrorCode = LicenseSaveErrorCode.NoTestLicenceLeft;
         }
 
         if (licence.ErrorCode == LicenseSaveErrorCode.LicenseOk)
         {
-            repository.SaveLicence(licence.LicenseKey, fileContent, IsTestLicence(licence));
+            repository.SaveLicence(licence.LicenseKey, fileContent, isTestLicence);
         }
         else
         {
