@@ -113,7 +113,7 @@ namespace Dorlario.MachineLicenceManagement.WebApi
                 Customer = value.Customer,
                 Key = value.LicenceKey,
                 Location = value.Location,
-                maschid = value.MachineID,
+                MachineID = value.MachineID,
             };
 
             var res = licenseManager.SaveLicense(licImport.ToFileContent());

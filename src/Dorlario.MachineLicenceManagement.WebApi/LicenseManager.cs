@@ -24,7 +24,7 @@ public class LicenseManager : ILicenseManager
         BitConverter.TryWriteBytes(data.AsSpan(4), today.AddDays(30).DayNumber);
         new BitArray(new[] { (int)productIds }).CopyTo(data, 8);
 
-        return new LicenceImport { Customer = customer, Key = MakeKey(data, machineId), maschid = machineId }.ToFileContent();
+        return new LicenceImport { Customer = customer, Key = MakeKey(data, machineId), MachineID = machineId }.ToFileContent();
     }
 
     public LicenseSaveResult SaveLicense(string fileContent)
