@@ -47,8 +47,8 @@ public class Program
                 "/info",
                 (HttpContext httpContext) =>
                 {
-                    var forecast = new { DateTime = DateTime.UtcNow, HostName = Dns.GetHostName() };
-                    return forecast;
+                    var info = new { DateTime = DateTime.UtcNow, HostName = Dns.GetHostName() };
+                    return info;
                 })
                 .WithName("GetInfo");
 
